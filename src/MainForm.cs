@@ -674,7 +674,7 @@ namespace FTSUploadAgent
                     var client = s3Clients[n];
                     try
                     {
-                        System.Diagnostics.Process.GetProcessById((int)client.ProcessId);
+                        System.Diagnostics.Process.GetProcessById((int)client.ProcessId).Dispose();
                     }
                     catch
                     {
@@ -691,7 +691,7 @@ namespace FTSUploadAgent
                     count = 1;
                     try
                     {
-                        System.Diagnostics.Process.GetProcessById((int)starterProcessId);
+                        System.Diagnostics.Process.GetProcessById((int)starterProcessId).Dispose();
                     }
                     catch
                     {
