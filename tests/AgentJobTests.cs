@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using Blueberry.S3FileTransfer;
 using ClientApp;
 using Xunit;
 
@@ -24,6 +25,24 @@ namespace FTSUploadAgent.Tests
         {
             if (client.AgentThread.IsAlive) client.Unregister();
             Assert.True(client.AgentThread.Join(30000));
+        }
+
+        void Restart()
+        {
+            Dispose();
+            client = new AgentClient();
+            client.Start(typeof(MainForm).Assembly.Location);
+            client.Register();
+        }
+
+        /// <summary>
+        /// Drops a description into the agent's queue folder, as AddFileToUpload does.
+        /// </summary>
+        void Queue(string file, string node, DateTime expiration, string bucket = TestEnvironment.Bucket)
+        {
+            string path = Path.Combine(folder, "TDF_" + Path.GetFileName(file) + ".txt");
+            TestEnvironment.Describe(path, file, node, expiration, bucket);
+            File.Move(path, Path.Combine(TestEnvironment.WorkingFolder, "Queue", Path.GetFileName(path)));
         }
 
         void Clear()
@@ -143,6 +162,84 @@ namespace FTSUploadAgent.Tests
 
             client.WaitFor(n => n.Name == "FILE_STATUS" && n.Fields["FileTitle"] == "New title", 30000);
             Assert.Contains("FileTitle=New title", File.ReadAllText(Directory.GetFiles(TestEnvironment.WorkingFolder, "TDF_*").Single()));
+        }
+    
+        [Fact]
+        public void Renewal_RenewsShortCredentials_AndARefusalRemovesTheUpload()
+        {
+            client.Register();
+            string file = TestEnvironment.MakeFile(folder, "renewed.bin", 1000);
+            client.Add(TestEnvironment.SettingsXml(file, TestEnvironment.FtsShortUrl));
+            Status(file, 3);
+            Assert.EndsWith(" completed Tests/1/renewed.bin renewals=1", TestEnvironment.ServiceNode(file, TestEnvironment.FtsShortUrl));
+
+            string refused = TestEnvironment.MakeFile(folder, "refused.bin", 1000);
+            Queue(refused, "/Tests/unknown", DateTime.UtcNow);
+
+            for (int n = 0; n < 100 && Directory.GetFiles(TestEnvironment.WorkingFolder, "TDF_*", SearchOption.AllDirectories).Length > 1; n++) System.Threading.Thread.Sleep(100);
+            Assert.Single(Directory.GetFiles(TestEnvironment.WorkingFolder, "TDF_*", SearchOption.AllDirectories));
+            Assert.DoesNotContain(client.Received, n => n.Fields.ContainsValue(refused));
+        }
+
+        [Fact]
+        public void FailedUpload_IsReportedToClientsAndTheService()
+        {
+            client.Register();
+            string file = TestEnvironment.MakeFile(folder, "failed.bin", 1000);
+            string node = "/Tests";
+            var service = new FTS.FTSClient(TestEnvironment.FtsUrl);
+            service.SetLoginDetails("demo", "demo");
+            service.StartUploadFile(ref node, file, "");
+
+            Queue(file, node, DateTime.UtcNow.AddDays(1), "no-such-bucket");
+
+            Status(file, 4);
+            Assert.Contains(" completed ", TestEnvironment.ServiceNode(file));
+        }
+
+        [Fact]
+        public void Restart_ListsTheFinishedFile_AndKeepsThePausedOnePaused()
+        {
+            client.Register();
+            string done = TestEnvironment.MakeFile(folder, "kept.bin", 1000);
+            client.Add(TestEnvironment.SettingsXml(done));
+            Status(done, 3);
+            string paused = TestEnvironment.MakeFile(folder, "held.bin", 40000000);
+            client.Add(TestEnvironment.SettingsXml(paused));
+            Status(paused, 2);
+            client.Pause(paused);
+            Status(paused, 5);
+
+            Restart();
+
+            client.WaitFor(n => n.Name == "END_UPDATE", 30000);
+            Status(done, 3, 0);
+            Status(paused, 5, 0);
+            client.Resume(paused);
+            Status(paused, 3);
+        }
+
+        [Fact]
+        public void Trim_KeepsTwentyFinishedFiles()
+        {
+            Directory.CreateDirectory(TestEnvironment.WorkingFolder);
+            for (int n = 0; n < 21; n++)
+            {
+                var td = TestEnvironment.Describe(Path.Combine(TestEnvironment.WorkingFolder, "TDF_old" + n + ".txt"),
+                                                  TestEnvironment.MakeFile(folder, "old" + n, 1), "/Tests/old", DateTime.UtcNow);
+                td.State = TransferDescription.TransferStates.Uploaded;
+                td.Created = new DateTime(2020, 1, 1).AddDays(n);
+                td.Save();
+            }
+            Restart();
+            string file = TestEnvironment.MakeFile(folder, "newest.bin", 1000);
+
+            client.Add(TestEnvironment.SettingsXml(file));
+
+            Status(file, 3);
+            client.WaitFor(n => n.Name == "FILE_REMOVED" && n.Fields["File"].EndsWith("old1"), 30000);
+            Assert.Equal(new[] { "old0", "old1" }, client.Received.Where(n => n.Name == "FILE_REMOVED").Select(n => Path.GetFileName(n.Fields["File"])).OrderBy(f => f));
+            Assert.Equal(20, Directory.GetFiles(TestEnvironment.WorkingFolder, "TDF_*").Length);
         }
     }
 }

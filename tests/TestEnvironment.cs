@@ -5,6 +5,7 @@ using System.Net;
 using System.Security;
 using Amazon.Runtime;
 using Amazon.S3;
+using Blueberry.S3FileTransfer;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -69,6 +70,15 @@ namespace FTSUploadAgent.Tests
             {
                 return client.DownloadString(ftsUrl ?? FtsUrl).Split('\n').LastOrDefault(l => l.Contains("/" + Path.GetFileName(file) + " "));
             }
+        }
+
+        /// <summary>
+        /// Writes a description of this file as AddFileToUpload does, the key made from its name.
+        /// </summary>
+        public static TransferDescription Describe(string path, string file, string node, DateTime expiration, string bucket = Bucket)
+        {
+            return TransferDescription.CreateTDF(path, file, "Title", "", bucket, "Tests/" + Path.GetFileName(path) + "/" + Path.GetFileName(file), false, 1,
+                node, "demo", "demo", FtsUrl, "", "key", "secret", "", expiration, false, false, 0, "", "", "");
         }
 
         public static AmazonS3Client S3()
