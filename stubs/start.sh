@@ -5,10 +5,12 @@
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 run=${RUN_DIR:-$(mktemp -d /tmp/ftsuploadagent.XXXXXX)}
+mkdir -p "$run"
 s3_port=${S3_PORT:-5000}
 fts_port=${FTS_PORT:-5001}
 export XDG_CONFIG_HOME=$run/config XDG_DATA_HOME=$run/data MONO_IOMAP=all
 export AWS_ENDPOINT_URL_S3=http://127.0.0.1:$s3_port LD_LIBRARY_PATH=$root/stubs/lib
+bash "$root/stubs/build.sh" > "$run/build.log"
 mkdir -p "$XDG_CONFIG_HOME" "$XDG_DATA_HOME"
 moto_server -H 127.0.0.1 -p "$s3_port" > "$run/moto.log" 2>&1 &
 moto=$!

@@ -21,4 +21,8 @@ python3 "$root/stubs/fts_service.py" 45302 demo:demo demo-bucket US 60 > "$run/f
 until curl -s "$FTS_URL" > /dev/null && curl -s "$FTS_SHORT_URL" > /dev/null; do sleep 0.2; done
 console=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48*/xunit.console.exe | head -n 1)
 cd "$root/tests/bin/Release/net48"
-xvfb-run -a mono "$console" FTSUploadAgent.Tests.dll -parallel none "$@"
+status=0
+xvfb-run -a mono "$console" FTSUploadAgent.Tests.dll -parallel none -xml "$run/results.xml" "$@" || status=$?
+python3 -c 'import sys, xml.etree.ElementTree as T; a = T.parse(sys.argv[1]).getroot().find("assembly")
+print("tests: %s passed, %d failed, %s skipped" % (a.get("passed"), int(a.get("failed")) + int(a.get("errors")), a.get("skipped")))' "$run/results.xml"
+exit $status

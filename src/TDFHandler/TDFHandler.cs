@@ -69,6 +69,7 @@ namespace Blueberry.TDFHandler
                     s3ft.TransferDescriptions.Add(td);
                 }
             }
+            Log.Info(MethodBase.GetCurrentMethod(), "Loaded {0} descriptions from {1}", s3ft.TransferDescriptions.Count(), workingFolder);
             if (OnLoaded_Event != null) OnLoaded_Event();
 
             while (watching)
