@@ -53,6 +53,7 @@ namespace FTSUploadAgent
         StateChangeEvent stateChangeEvent = null;
         OnIdleEvent onIdleEvent = null;
         OnLoadedEvent onLoadedEvent = null;
+        bool loaded = false;
 
         public S3TransferEngine()
         {
@@ -608,7 +609,13 @@ namespace FTSUploadAgent
 
         void OnHandlerLoadedEvent()
         {
-            if (onLoadedEvent != null) onLoadedEvent();
+            OnLoadedEvent handler;
+            lock (startedEvent)
+            {
+                loaded = true;
+                handler = onLoadedEvent;
+            }
+            if (handler != null) handler();
         }
 
         bool OnHandlerBeforeUploadEvent(TransferDescription td)
@@ -703,10 +710,23 @@ namespace FTSUploadAgent
             return true;
         }
 
+        /// <summary>
+        /// The main thread may load the queue before the form subscribes: a handler set after
+        /// loading is called at once.
+        /// </summary>
         public OnLoadedEvent OnLoaded_Event
         {
             get { return onLoadedEvent; }
-            set { onLoadedEvent = value; }
+            set
+            {
+                bool late;
+                lock (startedEvent)
+                {
+                    onLoadedEvent = value;
+                    late = loaded;
+                }
+                if (late && value != null) value();
+            }
         }
     }
 }

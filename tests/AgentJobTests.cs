@@ -27,12 +27,21 @@ namespace FTSUploadAgent.Tests
             Assert.True(client.AgentThread.Join(30000));
         }
 
+        /// <summary>
+        /// Registers, and waits for the list that follows once the engine has loaded.
+        /// </summary>
+        void Register()
+        {
+            client.Register();
+            client.WaitFor(n => n.Name == "END_UPDATE", 30000);
+        }
+
         void Restart()
         {
             Dispose();
             client = new AgentClient();
             client.Start(typeof(MainForm).Assembly.Location);
-            client.Register();
+            Register();
         }
 
         /// <summary>
@@ -66,7 +75,7 @@ namespace FTSUploadAgent.Tests
         [Fact]
         public void Register_SendsTheListBetweenBeginAndEndUpdate()
         {
-            client.Register();
+            Register();
             string file = TestEnvironment.MakeFile(folder, "listed.bin", 1000);
             client.Add(TestEnvironment.SettingsXml(file));
             Status(file, 3);
@@ -82,7 +91,7 @@ namespace FTSUploadAgent.Tests
         [Fact]
         public void Unregister_OfTheLastClientClosesTheAgent()
         {
-            client.Register();
+            Register();
             client.Unregister();
 
             Assert.True(client.AgentThread.Join(30000));
@@ -94,7 +103,7 @@ namespace FTSUploadAgent.Tests
         [Fact]
         public void Add_UploadsToS3_AndRenamesASourceAlreadyListed()
         {
-            client.Register();
+            Register();
             Assert.Equal(-100, client.Add("<Settings><File>"));
             string file = TestEnvironment.MakeFile(folder, "report.bin", 12000000);
 
@@ -115,7 +124,7 @@ namespace FTSUploadAgent.Tests
         [Fact]
         public void Remove_AbortsTheUpload_AndCancelsTheNode()
         {
-            client.Register();
+            Register();
             string file = TestEnvironment.MakeFile(folder, "removed.bin", 40000000);
             client.Add(TestEnvironment.SettingsXml(file));
             Status(file, 2);
@@ -136,7 +145,7 @@ namespace FTSUploadAgent.Tests
         [Fact]
         public void PauseAndResume_FinishTheUpload()
         {
-            client.Register();
+            Register();
             string file = TestEnvironment.MakeFile(folder, "paused.bin", 40000000);
             client.Add(TestEnvironment.SettingsXml(file));
             Status(file, 2);
@@ -153,7 +162,7 @@ namespace FTSUploadAgent.Tests
         [Fact]
         public void Title_ChangesTheListAndTheDescriptionFile()
         {
-            client.Register();
+            Register();
             string file = TestEnvironment.MakeFile(folder, "titled.bin", 1000);
             client.Add(TestEnvironment.SettingsXml(file));
             Status(file, 3);
@@ -167,7 +176,7 @@ namespace FTSUploadAgent.Tests
         [Fact]
         public void Renewal_RenewsShortCredentials_AndARefusalRemovesTheUpload()
         {
-            client.Register();
+            Register();
             string file = TestEnvironment.MakeFile(folder, "renewed.bin", 1000);
             client.Add(TestEnvironment.SettingsXml(file, TestEnvironment.FtsShortUrl));
             Status(file, 3);
@@ -184,7 +193,7 @@ namespace FTSUploadAgent.Tests
         [Fact]
         public void FailedUpload_IsReportedToClientsAndTheService()
         {
-            client.Register();
+            Register();
             string file = TestEnvironment.MakeFile(folder, "failed.bin", 1000);
             string node = "/Tests";
             var service = new FTS.FTSClient(TestEnvironment.FtsUrl);
@@ -200,7 +209,7 @@ namespace FTSUploadAgent.Tests
         [Fact]
         public void Restart_ListsTheFinishedFile_AndKeepsThePausedOnePaused()
         {
-            client.Register();
+            Register();
             string done = TestEnvironment.MakeFile(folder, "kept.bin", 1000);
             client.Add(TestEnvironment.SettingsXml(done));
             Status(done, 3);
@@ -212,7 +221,6 @@ namespace FTSUploadAgent.Tests
 
             Restart();
 
-            client.WaitFor(n => n.Name == "END_UPDATE", 30000);
             Status(done, 3, 0);
             Status(paused, 5, 0);
             client.Resume(paused);
@@ -237,7 +245,7 @@ namespace FTSUploadAgent.Tests
             client.Add(TestEnvironment.SettingsXml(file));
 
             Status(file, 3);
-            client.WaitFor(n => n.Name == "FILE_REMOVED" && n.Fields["File"].EndsWith("old1"), 30000);
+            foreach (string removed in new[] { "old0", "old1" }) client.WaitFor(n => n.Name == "FILE_REMOVED" && n.Fields["File"].EndsWith(removed), 30000);
             Assert.Equal(new[] { "old0", "old1" }, client.Received.Where(n => n.Name == "FILE_REMOVED").Select(n => Path.GetFileName(n.Fields["File"])).OrderBy(f => f));
             Assert.Equal(20, Directory.GetFiles(TestEnvironment.WorkingFolder, "TDF_*").Length);
         }
