@@ -136,16 +136,23 @@ namespace FTSUploadAgent.Tests
         }
 
         [Fact]
-        public void Handler_LoadsAQueuedDescription_AndStartsItsUpload()
+        public void Handler_LoadsAQueuedDescription_StartsItsUpload_AndDropsItWhenDone()
         {
             var s3ft = new S3FileTransfer();
             Thread thread;
             var handler = RunHandler(s3ft, out thread);
 
-            TDFHandler.MoveFile(Describe("queued.bin", 10).DescriptionFile, handler.queueFolder);
+            var queued = Describe("queued.bin", 10);
+            queued.DeleteTDFOnSuccess = queued.DeleteTransferredFileOnSuccess = true;
+            queued.Save();
+            var states = new List<States>();
+            s3ft.UploadStateChange_Event += (TransferDescription changed, out int result) => { states.Add(changed.State); result = 0; };
 
-            WaitUntil(() => s3ft.TransferDescriptions.Any(td => td.State == States.Uploaded));
-            Assert.Empty(Directory.GetFiles(handler.queueFolder));
+            TDFHandler.MoveFile(queued.DescriptionFile, handler.queueFolder);
+
+            WaitUntil(() => states.Contains(States.Uploaded) && !s3ft.TransferDescriptions.Any());
+            Assert.Empty(Directory.GetFiles(Path.Combine(folder, "working"), "*", SearchOption.AllDirectories));
+            Assert.False(File.Exists(queued.Source));
             Stop(handler, thread);
         }
 

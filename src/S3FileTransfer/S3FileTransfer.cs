@@ -151,7 +151,7 @@ namespace Blueberry.S3FileTransfer
             td.stopRequested = true;
             td.resumeEvent.Set();
             Thread thread = td.uploadThread;
-            if (thread != null && thread != Thread.CurrentThread) thread.Join();
+            if (thread != null && thread != Thread.CurrentThread) thread.Join(30000);
             td.uploadThread = null;
         }
 
