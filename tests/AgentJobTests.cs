@@ -54,6 +54,17 @@ namespace FTSUploadAgent.Tests
             File.Move(path, Path.Combine(TestEnvironment.WorkingFolder, "Queue", Path.GetFileName(path)));
         }
 
+        /// <summary>
+        /// Adds a new file of this size and waits for this status; the file's path.
+        /// </summary>
+        string AddFile(string name, int size, int status, string ftsUrl = null)
+        {
+            string file = TestEnvironment.MakeFile(folder, name, size);
+            Assert.Equal(0, client.Add(TestEnvironment.SettingsXml(file, ftsUrl)));
+            Status(file, status);
+            return file;
+        }
+
         void Clear()
         {
             lock (client.Received) client.Received.Clear();
@@ -76,9 +87,7 @@ namespace FTSUploadAgent.Tests
         public void Register_SendsTheListBetweenBeginAndEndUpdate()
         {
             Register();
-            string file = TestEnvironment.MakeFile(folder, "listed.bin", 1000);
-            client.Add(TestEnvironment.SettingsXml(file));
-            Status(file, 3);
+            string file = AddFile("listed.bin", 1000, 3);
             Clear();
 
             client.Send(AgentClient.WM_S3UA_REGISTER_APP, (IntPtr)1, (IntPtr)0x7777);
@@ -125,9 +134,7 @@ namespace FTSUploadAgent.Tests
         public void Remove_AbortsTheUpload_AndCancelsTheNode()
         {
             Register();
-            string file = TestEnvironment.MakeFile(folder, "removed.bin", 40000000);
-            client.Add(TestEnvironment.SettingsXml(file));
-            Status(file, 2);
+            string file = AddFile("removed.bin", 40000000, 2);
             client.Pause(file);
             Status(file, 5);
 
@@ -146,9 +153,7 @@ namespace FTSUploadAgent.Tests
         public void PauseAndResume_FinishTheUpload()
         {
             Register();
-            string file = TestEnvironment.MakeFile(folder, "paused.bin", 40000000);
-            client.Add(TestEnvironment.SettingsXml(file));
-            Status(file, 2);
+            string file = AddFile("paused.bin", 40000000, 2);
 
             client.Pause(file);
             Status(file, 5);
@@ -163,30 +168,25 @@ namespace FTSUploadAgent.Tests
         public void Title_ChangesTheListAndTheDescriptionFile()
         {
             Register();
-            string file = TestEnvironment.MakeFile(folder, "titled.bin", 1000);
-            client.Add(TestEnvironment.SettingsXml(file));
-            Status(file, 3);
+            string file = AddFile("titled.bin", 1000, 3);
 
             client.Title(file, "New title");
 
             client.WaitFor(n => n.Name == "FILE_STATUS" && n.Fields["FileTitle"] == "New title", 30000);
             Assert.Contains("FileTitle=New title", File.ReadAllText(Directory.GetFiles(TestEnvironment.WorkingFolder, "TDF_*").Single()));
         }
-    
+
         [Fact]
         public void Renewal_RenewsShortCredentials_AndARefusalRemovesTheUpload()
         {
             Register();
-            string file = TestEnvironment.MakeFile(folder, "renewed.bin", 1000);
-            client.Add(TestEnvironment.SettingsXml(file, TestEnvironment.FtsShortUrl));
-            Status(file, 3);
+            string file = AddFile("renewed.bin", 1000, 3, TestEnvironment.FtsShortUrl);
             Assert.EndsWith(" completed Tests/1/renewed.bin renewals=1", TestEnvironment.ServiceNode(file, TestEnvironment.FtsShortUrl));
 
             string refused = TestEnvironment.MakeFile(folder, "refused.bin", 1000);
             Queue(refused, "/Tests/unknown", DateTime.UtcNow);
 
-            for (int n = 0; n < 100 && Directory.GetFiles(TestEnvironment.WorkingFolder, "TDF_*", SearchOption.AllDirectories).Length > 1; n++) System.Threading.Thread.Sleep(100);
-            Assert.Single(Directory.GetFiles(TestEnvironment.WorkingFolder, "TDF_*", SearchOption.AllDirectories));
+            TestEnvironment.WaitUntil(() => Directory.GetFiles(TestEnvironment.WorkingFolder, "TDF_*", SearchOption.AllDirectories).Length == 1);
             Assert.DoesNotContain(client.Received, n => n.Fields.ContainsValue(refused));
         }
 
@@ -210,12 +210,8 @@ namespace FTSUploadAgent.Tests
         public void Restart_ListsTheFinishedFile_AndKeepsThePausedOnePaused()
         {
             Register();
-            string done = TestEnvironment.MakeFile(folder, "kept.bin", 1000);
-            client.Add(TestEnvironment.SettingsXml(done));
-            Status(done, 3);
-            string paused = TestEnvironment.MakeFile(folder, "held.bin", 40000000);
-            client.Add(TestEnvironment.SettingsXml(paused));
-            Status(paused, 2);
+            string done = AddFile("kept.bin", 1000, 3);
+            string paused = AddFile("held.bin", 40000000, 2);
             client.Pause(paused);
             Status(paused, 5);
 

@@ -18,12 +18,6 @@ namespace FTSUploadAgent.Tests
     {
         readonly string folder = TestEnvironment.FreshFolders();
 
-        static void WaitUntil(Func<bool> condition)
-        {
-            for (int n = 0; n < 300 && !condition(); n++) Thread.Sleep(100);
-            Assert.True(condition());
-        }
-
         TransferDescription Describe(string name, int size, string bucket = TestEnvironment.Bucket)
         {
             return TestEnvironment.Describe(Path.Combine(folder, "TDF_" + name + ".txt"), TestEnvironment.MakeFile(folder, name, size), "/Tests/1",
@@ -40,7 +34,7 @@ namespace FTSUploadAgent.Tests
         public void Engine_AnswersARefusedLoginWithTheServiceCode_AndQueuesNothing()
         {
             var engine = new S3TransferEngine();
-            WaitUntil(() => engine.dtfHandler != null);
+            TestEnvironment.WaitUntil(() => engine.dtfHandler != null);
             string file = TestEnvironment.MakeFile(folder, "refused.bin", 10);
 
             int result = engine.AddFileToUpload(file, "/Tests", "Title", "demo", "wrong", TestEnvironment.FtsUrl, "", false, false, 0, "", "", "");
@@ -150,7 +144,7 @@ namespace FTSUploadAgent.Tests
 
             TDFHandler.MoveFile(queued.DescriptionFile, handler.queueFolder);
 
-            WaitUntil(() => states.Contains(States.Uploaded) && !s3ft.TransferDescriptions.Any());
+            TestEnvironment.WaitUntil(() => states.Contains(States.Uploaded) && !s3ft.TransferDescriptions.Any());
             Assert.Empty(Directory.GetFiles(Path.Combine(folder, "working"), "*", SearchOption.AllDirectories));
             Assert.False(File.Exists(queued.Source));
             Stop(handler, thread);
@@ -166,7 +160,7 @@ namespace FTSUploadAgent.Tests
 
             TDFHandler.MoveFile(Describe("held.bin", 10).DescriptionFile, handler.queueFolder);
 
-            WaitUntil(() => asked > 1);
+            TestEnvironment.WaitUntil(() => asked > 1);
             Assert.Null(s3ft.TransferDescriptions.Single().uploadThread);
             Assert.Equal(States.DescriptionLoaded, s3ft.TransferDescriptions.Single().State);
             Stop(handler, thread);
@@ -189,7 +183,7 @@ namespace FTSUploadAgent.Tests
 
             var handler = RunHandler(s3ft, out thread);
 
-            WaitUntil(() => s3ft.TransferDescriptions.Count(td => td.State == States.Uploaded) == 2);
+            TestEnvironment.WaitUntil(() => s3ft.TransferDescriptions.Count(td => td.State == States.Uploaded) == 2);
             var paused = s3ft.TransferDescriptions.Single(td => td.State != States.Uploaded);
             Assert.Equal(States.UploadingPaused, paused.State);
             Assert.Null(paused.uploadThread);

@@ -43,6 +43,15 @@ namespace FTSUploadAgent.Tests
             get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"Blueberry\FTSUploadAgent"); }
         }
 
+        /// <summary>
+        /// Waits up to 30 s for the condition, and asserts it.
+        /// </summary>
+        public static void WaitUntil(Func<bool> condition)
+        {
+            for (int n = 0; n < 300 && !condition(); n++) System.Threading.Thread.Sleep(100);
+            Assert.True(condition());
+        }
+
         public static string MakeFile(string folder, string name, int size)
         {
             string file = Path.Combine(folder, name);
