@@ -6,6 +6,7 @@ using System.Xml;
 using System.Windows.Forms;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Security;
 using Blueberry.S3FileTransfer;
 
 namespace FTSUploadAgent
@@ -70,6 +71,7 @@ namespace FTSUploadAgent
         const int WM_S3UA_UNREGISTER_APP   = (WM_USER + 1001); // will be sent to FTS_UPLOAD_AGENT_HWND with LParam = HWND
         const int WM_S3UA_ADD_FILE         = (WM_USER + 1002); // will be sent with WM_COPYDATA request to FTS_UPLOAD_AGENT_HWND with XML data
                                                                // will return -100 if problem with XML data
+                                                               // will return -103 if wParam is not the window of a registered client
         const int WM_S3UA_REMOVE_FILE      = (WM_USER + 1003);
         const int WM_S3UA_PAUSE_FILE       = (WM_USER + 1004);
         const int WM_S3UA_RESUME_FILE      = (WM_USER + 1005);
@@ -280,6 +282,18 @@ namespace FTSUploadAgent
                 case WM_COPYDATA:
                     {
                         Log.Info(MethodInfo.GetCurrentMethod(), "WM_COPYDATA");
+                        bool registered = false;
+                        lock (s3Clients)
+                        {
+                            foreach (S3Client c in s3Clients)
+                                if (c.HWnd == m.WParam) registered = true;
+                        }
+                        if (!registered)
+                        {
+                            Log.Error(MethodInfo.GetCurrentMethod(), "WM_COPYDATA from a window that is not registered: 0x{0}", m.WParam.ToString("X8"));
+                            m.Result = (IntPtr)(-103);
+                            break;
+                        }
                         COPYDATASTRUCT CopyData = new COPYDATASTRUCT();
                         CopyData = (COPYDATASTRUCT)m.GetLParam(CopyData.GetType());
 
@@ -385,8 +399,8 @@ namespace FTSUploadAgent
                 var completeDateU = DateTime.SpecifyKind(td.CompleteDate, DateTimeKind.Utc);
 
                 string xmlString = String.Format(xmlFormat,
-                                                 td.Source,
-                                                 td.FileTitle,
+                                                 SecurityElement.Escape(td.Source),
+                                                 SecurityElement.Escape(td.FileTitle),
                                                  fileDateU.ToFileTimeUtc(),
                                                  completeDateU.ToFileTimeUtc(),
                                                  status,
@@ -395,11 +409,11 @@ namespace FTSUploadAgent
                                                  td.lastCalculatedUploadedSize,
                                                  td.CurrentUploadSpeed,
                                                  td.CurrentSecondsRemain,
-                                                 td.FileURL,
+                                                 SecurityElement.Escape(td.FileURL),
                                                  td.Shared,
-                                                 td.Type,
-                                                 td.SubType,
-                                                 td.Guid);
+                                                 SecurityElement.Escape(td.Type),
+                                                 SecurityElement.Escape(td.SubType),
+                                                 SecurityElement.Escape(td.Guid));
 
                 Int32 l = (xmlString.Length + 1) * 2;
                 cpd.dwData = (IntPtr)message;
@@ -506,6 +520,7 @@ namespace FTSUploadAgent
                 Log.Exception(MethodInfo.GetCurrentMethod(), ex);
                 return -100;
             }
+            string originalFile = file;
             int result = 0;
             try
             {
@@ -536,7 +551,6 @@ namespace FTSUploadAgent
                     }
                 }
 
-                string originalFile = file;
                 if (file != actualFile)
                 {
                     Log.Info(MethodInfo.GetCurrentMethod(), "Move file: {0}", actualFile);
@@ -563,6 +577,7 @@ namespace FTSUploadAgent
             {
                 Log.Error(MethodInfo.GetCurrentMethod(), "Exception at GetFileDescription and below");
                 Log.Exception(MethodInfo.GetCurrentMethod(), ex);
+                if (result == 0 && file != originalFile) System.IO.File.Move(file, originalFile);
                 return -101;
             }
             Log.Info(MethodInfo.GetCurrentMethod(), "Exit with res {0}", result);
@@ -588,11 +603,21 @@ namespace FTSUploadAgent
         {
             Log.Info(MethodInfo.GetCurrentMethod(), "Enter");
 
-            var doc = new XmlDocument();
-            doc.XmlResolver = null;
-            doc.LoadXml(xmlSettings);
-            var settings = doc.SelectSingleNode("Settings");
-            var file = settings.SelectSingleNode("File").InnerText;
+            string file;
+            try
+            {
+                var doc = new XmlDocument();
+                doc.XmlResolver = null;
+                doc.LoadXml(xmlSettings);
+                var settings = doc.SelectSingleNode("Settings");
+                file = settings.SelectSingleNode("File").InnerText;
+            }
+            catch (Exception ex)
+            {
+                Log.Error(MethodInfo.GetCurrentMethod(), "Exception at XML reading");
+                Log.Exception(MethodInfo.GetCurrentMethod(), ex);
+                return;
+            }
 
             RemoveFileBySource(file);
 
@@ -618,11 +643,21 @@ namespace FTSUploadAgent
         {
             Log.Info(MethodInfo.GetCurrentMethod(), "Enter");
 
-            var doc = new XmlDocument();
-            doc.XmlResolver = null;
-            doc.LoadXml(xmlSettings);
-            var settings = doc.SelectSingleNode("Settings");
-            var file = settings.SelectSingleNode("File").InnerText;
+            string file;
+            try
+            {
+                var doc = new XmlDocument();
+                doc.XmlResolver = null;
+                doc.LoadXml(xmlSettings);
+                var settings = doc.SelectSingleNode("Settings");
+                file = settings.SelectSingleNode("File").InnerText;
+            }
+            catch (Exception ex)
+            {
+                Log.Error(MethodInfo.GetCurrentMethod(), "Exception at XML reading");
+                Log.Exception(MethodInfo.GetCurrentMethod(), ex);
+                return;
+            }
 
             transferEngine.PauseFile(file);
             Log.Info(MethodInfo.GetCurrentMethod(), "Exit");
@@ -632,11 +667,21 @@ namespace FTSUploadAgent
         {
             Log.Info(MethodInfo.GetCurrentMethod(), "Enter");
 
-            var doc = new XmlDocument();
-            doc.XmlResolver = null;
-            doc.LoadXml(xmlSettings);
-            var settings = doc.SelectSingleNode("Settings");
-            var file = settings.SelectSingleNode("File").InnerText;
+            string file;
+            try
+            {
+                var doc = new XmlDocument();
+                doc.XmlResolver = null;
+                doc.LoadXml(xmlSettings);
+                var settings = doc.SelectSingleNode("Settings");
+                file = settings.SelectSingleNode("File").InnerText;
+            }
+            catch (Exception ex)
+            {
+                Log.Error(MethodInfo.GetCurrentMethod(), "Exception at XML reading");
+                Log.Exception(MethodInfo.GetCurrentMethod(), ex);
+                return;
+            }
 
             transferEngine.ResumeFile(file);
 
@@ -647,12 +692,23 @@ namespace FTSUploadAgent
         {
             Log.Info(MethodInfo.GetCurrentMethod(), "Enter");
 
-            var doc = new XmlDocument();
-            doc.XmlResolver = null;
-            doc.LoadXml(xmlSettings);
-            var settings = doc.SelectSingleNode("Settings");
-            var file = settings.SelectSingleNode("File").InnerText;
-            var title = settings.SelectSingleNode("FileTitle").InnerText;
+            string file;
+            string title;
+            try
+            {
+                var doc = new XmlDocument();
+                doc.XmlResolver = null;
+                doc.LoadXml(xmlSettings);
+                var settings = doc.SelectSingleNode("Settings");
+                file = settings.SelectSingleNode("File").InnerText;
+                title = settings.SelectSingleNode("FileTitle").InnerText;
+            }
+            catch (Exception ex)
+            {
+                Log.Error(MethodInfo.GetCurrentMethod(), "Exception at XML reading");
+                Log.Exception(MethodInfo.GetCurrentMethod(), ex);
+                return;
+            }
 
             var td = transferEngine.SetFileTitle(file, title);
             if (td != null) StateChangeEvent(td);

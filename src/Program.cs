@@ -17,13 +17,12 @@ namespace FTSUploadAgent
         static void Main(string[] args)
         {
             //check if another instance is running,if yes,exit;
-            if (IsFirstInstance()) {
+            if (IsFirstInstance() && InitThisInstance()) {
                 Log.Info(MethodBase.GetCurrentMethod(), "This is the first instance");
               
 
                 try
                 {
-                    InitThisInstance();
                     MainForm mainForm = new MainForm(args);
                     Application.Run(new ApplicationContext(mainForm));
                     // Runs after the message loop ends, once the main window has closed.
@@ -60,12 +59,16 @@ namespace FTSUploadAgent
             return isFirstInstance;
         }
 
-        public static void InitThisInstance()
+        public static bool InitThisInstance()
         {
-            m = new Mutex(false, mutexSingleInstanceName);
+            bool createdNew;
+            m = new Mutex(false, mutexSingleInstanceName, out createdNew);
+            // Another copy that passed IsFirstInstance at the same moment created it first.
+            if (!createdNew) return false;
             // Blocks until this process owns the named mutex, so ReleaseThisInstance can release
             // it; later OpenExisting calls from other copies then succeed.
             m.WaitOne();
+            return true;
         }
 
         public static void ReleaseThisInstance()

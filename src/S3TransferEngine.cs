@@ -15,7 +15,7 @@ namespace FTSUploadAgent
     /// <summary>
     /// Runs all uploads on one dedicated thread, which creates s3ft and dtfHandler and then blocks
     /// in dtfHandler.UploadFiles. Until s3ft is assigned on that thread, every public method only
-    /// logs and returns -2 or null.
+    /// logs and returns -2 or null; those that use dtfHandler do so until it is assigned too.
     /// </summary>
     class S3TransferEngine
     {
@@ -111,7 +111,7 @@ namespace FTSUploadAgent
         public int AddFileToUpload(string file, string node, string fileTitle, string userName, string userPassword, string ftsWebServiceURL,
             string metadata, bool deleteOnComplete, bool DeleteTDFOnComplete, int Shared, string Type, string SubType, string Guid)
         {
-            if (s3ft == null)
+            if (s3ft == null || dtfHandler == null)
             {
                 Log.Error(MethodBase.GetCurrentMethod(), "s3ft == null");
                 return -2;
@@ -225,7 +225,7 @@ namespace FTSUploadAgent
 
         public TransferDescription DeleteFile(string file)
         {
-            if (s3ft == null)
+            if (s3ft == null || dtfHandler == null)
             {
                 Log.Error(MethodBase.GetCurrentMethod(), "s3ft == null");
                 return null;
@@ -312,7 +312,7 @@ namespace FTSUploadAgent
 
         public TransferDescription PauseFile(string file)
         {
-            if (s3ft == null)
+            if (s3ft == null || dtfHandler == null)
             {
                 Log.Error(MethodBase.GetCurrentMethod(), "s3ft == null");
                 return null;
@@ -350,7 +350,7 @@ namespace FTSUploadAgent
 
         public TransferDescription ResumeFile(string file)
         {
-            if (s3ft == null)
+            if (s3ft == null || dtfHandler == null)
             {
                 Log.Error(MethodBase.GetCurrentMethod(), "s3ft == null");
                 return null;
@@ -398,7 +398,7 @@ namespace FTSUploadAgent
 
         public TransferDescription SetFileTitle(string file, string fileTitle)
         {
-            if (s3ft == null)
+            if (s3ft == null || dtfHandler == null)
             {
                 Log.Error(MethodBase.GetCurrentMethod(), "s3ft == null");
                 return null;

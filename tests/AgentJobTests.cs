@@ -115,6 +115,7 @@ namespace FTSUploadAgent.Tests
             Register();
             Assert.Equal(-100, client.Add("<Settings><File>"));
             string file = TestEnvironment.MakeFile(folder, "report.bin", 12000000);
+            Assert.Equal(-103, client.CopyData(AgentClient.WM_S3UA_ADD_FILE, TestEnvironment.SettingsXml(file), 0x6B6B));
 
             Assert.Equal(0, client.Add(TestEnvironment.SettingsXml(file)));
 
@@ -137,6 +138,7 @@ namespace FTSUploadAgent.Tests
             string file = AddFile("removed.bin", 40000000, 2);
             client.Pause(file);
             Status(file, 5);
+            Assert.Equal(0, client.CopyData(AgentClient.WM_S3UA_REMOVE_FILE, "<Settings><File>"));
 
             client.Remove(file);
 
@@ -154,6 +156,8 @@ namespace FTSUploadAgent.Tests
         {
             Register();
             string file = AddFile("paused.bin", 40000000, 2);
+            Assert.Equal(0, client.CopyData(AgentClient.WM_S3UA_PAUSE_FILE, "<Settings/>"));
+            Assert.Equal(0, client.CopyData(AgentClient.WM_S3UA_RESUME_FILE, "<Settings/>"));
 
             client.Pause(file);
             Status(file, 5);
@@ -170,10 +174,12 @@ namespace FTSUploadAgent.Tests
             Register();
             string file = AddFile("titled.bin", 1000, 3);
 
-            client.Title(file, "New title");
+            Assert.Equal(0, client.CopyData(AgentClient.WM_S3UA_UPDATE_FILE, "<Settings><File>" + file + "</File></Settings>"));
 
-            client.WaitFor(n => n.Name == "FILE_STATUS" && n.Fields["FileTitle"] == "New title", 30000);
-            Assert.Contains("FileTitle=New title", File.ReadAllText(Directory.GetFiles(TestEnvironment.WorkingFolder, "TDF_*").Single()));
+            client.Title(file, "New & <title>");
+
+            client.WaitFor(n => n.Name == "FILE_STATUS" && n.Fields["FileTitle"] == "New & <title>", 30000);
+            Assert.Contains("FileTitle=New & <title>", File.ReadAllText(Directory.GetFiles(TestEnvironment.WorkingFolder, "TDF_*").Single()));
         }
 
         [Fact]

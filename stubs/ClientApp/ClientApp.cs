@@ -173,9 +173,10 @@ namespace ClientApp
         }
 
         /// <summary>
-        /// Sends WM_COPYDATA with a COPYDATASTRUCT (dwData, cbData, UTF-16 lpData) in unmanaged memory.
+        /// Sends WM_COPYDATA with a COPYDATASTRUCT (dwData, cbData, UTF-16 lpData) in unmanaged memory,
+        /// from this client's window or the sender given.
         /// </summary>
-        public int CopyData(int kind, string xml)
+        public int CopyData(int kind, string xml, int sender = 0)
         {
             IntPtr text = Marshal.StringToHGlobalUni(xml);
             IntPtr data = Marshal.AllocHGlobal(20);
@@ -184,7 +185,7 @@ namespace ClientApp
                 Marshal.WriteIntPtr(data, (IntPtr)kind);
                 Marshal.WriteInt32(data, 8, (xml.Length + 1) * 2);
                 Marshal.WriteIntPtr(data, 12, text);
-                return Send(WM_COPYDATA, (IntPtr)Window, data);
+                return Send(WM_COPYDATA, (IntPtr)(sender != 0 ? sender : Window), data);
             }
             finally
             {
