@@ -113,7 +113,7 @@ namespace FTSUploadAgent
         {
             if (s3ft == null || dtfHandler == null)
             {
-                Log.Error(MethodBase.GetCurrentMethod(), "s3ft == null");
+                Log.Error(MethodBase.GetCurrentMethod(), "s3ft == null || dtfHandler == null");
                 return -2;
             }
 
@@ -227,7 +227,7 @@ namespace FTSUploadAgent
         {
             if (s3ft == null || dtfHandler == null)
             {
-                Log.Error(MethodBase.GetCurrentMethod(), "s3ft == null");
+                Log.Error(MethodBase.GetCurrentMethod(), "s3ft == null || dtfHandler == null");
                 return null;
             }
 
@@ -314,7 +314,7 @@ namespace FTSUploadAgent
         {
             if (s3ft == null || dtfHandler == null)
             {
-                Log.Error(MethodBase.GetCurrentMethod(), "s3ft == null");
+                Log.Error(MethodBase.GetCurrentMethod(), "s3ft == null || dtfHandler == null");
                 return null;
             }
 
@@ -352,7 +352,7 @@ namespace FTSUploadAgent
         {
             if (s3ft == null || dtfHandler == null)
             {
-                Log.Error(MethodBase.GetCurrentMethod(), "s3ft == null");
+                Log.Error(MethodBase.GetCurrentMethod(), "s3ft == null || dtfHandler == null");
                 return null;
             }
 
@@ -400,7 +400,7 @@ namespace FTSUploadAgent
         {
             if (s3ft == null || dtfHandler == null)
             {
-                Log.Error(MethodBase.GetCurrentMethod(), "s3ft == null");
+                Log.Error(MethodBase.GetCurrentMethod(), "s3ft == null || dtfHandler == null");
                 return null;
             }
 
