@@ -294,8 +294,7 @@ namespace FTSUploadAgent
                             m.Result = (IntPtr)(-103);
                             break;
                         }
-                        COPYDATASTRUCT CopyData = new COPYDATASTRUCT();
-                        CopyData = (COPYDATASTRUCT)m.GetLParam(CopyData.GetType());
+                        COPYDATASTRUCT CopyData = (COPYDATASTRUCT)m.GetLParam(typeof(COPYDATASTRUCT));
 
                         int message = (int)CopyData.dwData;
                         switch (message)
@@ -415,10 +414,9 @@ namespace FTSUploadAgent
                                                  SecurityElement.Escape(td.SubType),
                                                  SecurityElement.Escape(td.Guid));
 
-                Int32 l = (xmlString.Length + 1) * 2;
                 cpd.dwData = (IntPtr)message;
                 cpd.lpData = xmlString;
-                cpd.cbData = l;
+                cpd.cbData = (xmlString.Length + 1) * 2;
 
                 try
                 {
@@ -785,7 +783,7 @@ namespace FTSUploadAgent
 
 			bLoaded = true;
 
-            var tdss = transferEngine.GetAllFiles();
+            var tds = transferEngine.GetAllFiles();
             
             Log.Info(MethodInfo.GetCurrentMethod(), "lock (s3Clients)");
             lock (s3Clients)
@@ -793,7 +791,7 @@ namespace FTSUploadAgent
                 foreach (S3Client client in s3Clients)
                 {
                     SendMessageToClient(client, WM_S3UA_NOTIFY_FILE_BEGIN_UPDATE);
-                    foreach (TransferDescription td in tdss)
+                    foreach (TransferDescription td in tds)
                     {
                         SendMessageToClient(client, WM_S3UA_NOTIFY_FILE_STATUS, td);
                     }

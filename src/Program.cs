@@ -48,7 +48,7 @@ namespace FTSUploadAgent
             {
                 // OpenExisting succeeds only if another process already created the mutex; any
                 // exception, including missing rights, counts as first instance.
-                System.Threading.Mutex mutex = System.Threading.Mutex.OpenExisting(mutexSingleInstanceName);
+                Mutex.OpenExisting(mutexSingleInstanceName);
                 isFirstInstance = false;
             }
             catch
