@@ -13,9 +13,9 @@ using System.Xml;
 namespace FTSUploadAgent
 {
     /// <summary>
-    /// Runs all uploads on one dedicated thread, which creates s3ft and dtfHandler and then blocks
-    /// in dtfHandler.UploadFiles. Until s3ft is assigned on that thread, every public method only
-    /// logs and returns -2 or null; those that use dtfHandler do so until it is assigned too.
+    /// Runs all uploads on one dedicated thread, which creates s3ft and tdfHandler and then blocks
+    /// in tdfHandler.UploadFiles. Until s3ft is assigned on that thread, every public method only
+    /// logs and returns -2 or null; those that use tdfHandler do so until it is assigned too.
     /// </summary>
     class S3TransferEngine
     {
@@ -47,7 +47,7 @@ namespace FTSUploadAgent
 
         Thread mainThread = null;
         public S3FileTransfer s3ft = null;
-        public TDFHandler dtfHandler = null;
+        public TDFHandler tdfHandler = null;
 
         ProgressPartEvent progressPartEvent = null;
         StateChangeEvent stateChangeEvent = null;
@@ -91,11 +91,11 @@ namespace FTSUploadAgent
             startedEvent.WaitOne();
 
             //we check if handler is null in order to have enough time to create Transfer Description
-            if (dtfHandler != null)
+            if (tdfHandler != null)
             {
-                Log.Info(MethodBase.GetCurrentMethod(), "dtfHandler != null");
+                Log.Info(MethodBase.GetCurrentMethod(), "tdfHandler != null");
 
-                dtfHandler.StopWatching();
+                tdfHandler.StopWatching();
                 if (mainThread != null) mainThread.Join();
             }
 
@@ -111,9 +111,9 @@ namespace FTSUploadAgent
         public int AddFileToUpload(string file, string node, string fileTitle, string userName, string userPassword, string ftsWebServiceURL,
             string metadata, bool deleteOnComplete, bool DeleteTDFOnComplete, int Shared, string Type, string SubType, string Guid)
         {
-            if (s3ft == null || dtfHandler == null)
+            if (s3ft == null || tdfHandler == null)
             {
-                Log.Error(MethodBase.GetCurrentMethod(), "s3ft == null || dtfHandler == null");
+                Log.Error(MethodBase.GetCurrentMethod(), "s3ft == null || tdfHandler == null");
                 return -2;
             }
 
@@ -196,10 +196,10 @@ namespace FTSUploadAgent
                         // the queue folder, so the queue folder receives a finished file.
                         TransferDescription.CreateTDF(filePath, file, fileTitle, FileURL, Bucket, Key, s3ft.IsMultiClient, s3ft.ChunkSizeInParts, node, userName, userPassword, ftsWebServiceURL,
                             Region, AWSAccessKey, AWSSecretKey, AWSAccessToken, awsExpiration, deleteOnComplete, DeleteTDFOnComplete, Shared, Type, SubType, Guid);
-                        TDFHandler.MoveFile(filePath, dtfHandler.queueFolder);
+                        TDFHandler.MoveFile(filePath, tdfHandler.queueFolder);
                         // Makes the handler take up the new description without waiting for its
                         // own cycle.
-                        dtfHandler.ForceExecution();
+                        tdfHandler.ForceExecution();
                         Log.Info(MethodBase.GetCurrentMethod(), "File successfully added");
 
                         return 0;
@@ -225,9 +225,9 @@ namespace FTSUploadAgent
 
         public TransferDescription DeleteFile(string file)
         {
-            if (s3ft == null || dtfHandler == null)
+            if (s3ft == null || tdfHandler == null)
             {
-                Log.Error(MethodBase.GetCurrentMethod(), "s3ft == null || dtfHandler == null");
+                Log.Error(MethodBase.GetCurrentMethod(), "s3ft == null || tdfHandler == null");
                 return null;
             }
 
@@ -237,11 +237,11 @@ namespace FTSUploadAgent
             bool notify = false;
 
             // Pause, resume, rename and delete all look up the description while holding
-            // dtfHandler.lockAccess, and each calls ForceExecution before the lookup. Finished
+            // tdfHandler.lockAccess, and each calls ForceExecution before the lookup. Finished
             // descriptions are searched only when no active one matches.
-            lock (dtfHandler.lockAccess)
+            lock (tdfHandler.lockAccess)
             {
-                dtfHandler.ForceExecution();
+                tdfHandler.ForceExecution();
 
                 td = s3ft.TransferDescriptions.FindSource(file);
                 if (td == null) td = s3ft.TransferDescriptions.FindSourceFinished(file);
@@ -312,9 +312,9 @@ namespace FTSUploadAgent
 
         public TransferDescription PauseFile(string file)
         {
-            if (s3ft == null || dtfHandler == null)
+            if (s3ft == null || tdfHandler == null)
             {
-                Log.Error(MethodBase.GetCurrentMethod(), "s3ft == null || dtfHandler == null");
+                Log.Error(MethodBase.GetCurrentMethod(), "s3ft == null || tdfHandler == null");
                 return null;
             }
 
@@ -324,9 +324,9 @@ namespace FTSUploadAgent
 
             try
             {
-                lock (dtfHandler.lockAccess)
+                lock (tdfHandler.lockAccess)
                 {
-                    dtfHandler.ForceExecution();
+                    tdfHandler.ForceExecution();
 
                     td = s3ft.TransferDescriptions.FindSource(file);
                     if (td == null) td = s3ft.TransferDescriptions.FindSourceFinished(file);
@@ -350,9 +350,9 @@ namespace FTSUploadAgent
 
         public TransferDescription ResumeFile(string file)
         {
-            if (s3ft == null || dtfHandler == null)
+            if (s3ft == null || tdfHandler == null)
             {
-                Log.Error(MethodBase.GetCurrentMethod(), "s3ft == null || dtfHandler == null");
+                Log.Error(MethodBase.GetCurrentMethod(), "s3ft == null || tdfHandler == null");
                 return null;
             }
 
@@ -362,9 +362,9 @@ namespace FTSUploadAgent
 
             try
             {
-                lock (dtfHandler.lockAccess)
+                lock (tdfHandler.lockAccess)
                 {
-                    dtfHandler.ForceExecution();
+                    tdfHandler.ForceExecution();
 
                     td = s3ft.TransferDescriptions.FindSource(file);
                     if (td == null) td = s3ft.TransferDescriptions.FindSourceFinished(file);
@@ -380,7 +380,7 @@ namespace FTSUploadAgent
                             else
                             {
                                 s3ft.TransferDescriptions.Remove(td);
-                                TDFHandler.MoveFile(td.DescriptionFile, dtfHandler.queueFolder);
+                                TDFHandler.MoveFile(td.DescriptionFile, tdfHandler.queueFolder);
                             }
                         }
                     }
@@ -398,9 +398,9 @@ namespace FTSUploadAgent
 
         public TransferDescription SetFileTitle(string file, string fileTitle)
         {
-            if (s3ft == null || dtfHandler == null)
+            if (s3ft == null || tdfHandler == null)
             {
-                Log.Error(MethodBase.GetCurrentMethod(), "s3ft == null || dtfHandler == null");
+                Log.Error(MethodBase.GetCurrentMethod(), "s3ft == null || tdfHandler == null");
                 return null;
             }
 
@@ -410,9 +410,9 @@ namespace FTSUploadAgent
 
             try
             {
-                lock (dtfHandler.lockAccess)
+                lock (tdfHandler.lockAccess)
                 {
-                    dtfHandler.ForceExecution();
+                    tdfHandler.ForceExecution();
 
                     td = s3ft.TransferDescriptions.FindSource(file);
                     if (td == null) td = s3ft.TransferDescriptions.FindSourceFinished(file);
@@ -509,18 +509,18 @@ namespace FTSUploadAgent
                 s3ft.UploadPartProgress_Event += UploadPartProgressEvent;
                 s3ft.UploadStateChange_Event += UploadStateChangeEvent;
 
-                dtfHandler = new TDFHandler(workingFolder, 5000, true);
-                dtfHandler.OnIdle_Event += OnHandlerIdleEvent;
-                dtfHandler.OnLoaded_Event += OnHandlerLoadedEvent;
-                dtfHandler.OnBeforeUpload_Event += OnHandlerBeforeUploadEvent;
+                tdfHandler = new TDFHandler(workingFolder, 5000, true);
+                tdfHandler.OnIdle_Event += OnHandlerIdleEvent;
+                tdfHandler.OnLoaded_Event += OnHandlerLoadedEvent;
+                tdfHandler.OnBeforeUpload_Event += OnHandlerBeforeUploadEvent;
 
-                // Set only after s3ft and dtfHandler exist and their events are wired, and before
+                // Set only after s3ft and tdfHandler exist and their events are wired, and before
                 // the blocking UploadFiles call. Stop waits on this event before it reads
-                // dtfHandler.
+                // tdfHandler.
                 startedEvent.Set();
 
                 //main cycle
-                dtfHandler.UploadFiles(s3ft);
+                tdfHandler.UploadFiles(s3ft);
             }
             catch (Exception ex)
             {

@@ -34,13 +34,13 @@ namespace FTSUploadAgent.Tests
         public void Engine_AnswersARefusedLoginWithTheServiceCode_AndQueuesNothing()
         {
             var engine = new S3TransferEngine();
-            TestEnvironment.WaitUntil(() => engine.dtfHandler != null);
+            TestEnvironment.WaitUntil(() => engine.tdfHandler != null);
             string file = TestEnvironment.MakeFile(folder, "refused.bin", 10);
 
             int result = engine.AddFileToUpload(file, "/Tests", "Title", "demo", "wrong", TestEnvironment.FtsUrl, "", false, false, 0, "", "", "");
 
             Assert.Equal(2, result);
-            Assert.Empty(Directory.GetFiles(engine.dtfHandler.queueFolder));
+            Assert.Empty(Directory.GetFiles(engine.tdfHandler.queueFolder));
             Assert.Empty(engine.GetAllFiles());
             engine.Stop();
         }
