@@ -232,6 +232,8 @@ namespace FTSUploadAgent.Tests
         [Fact]
         public void Trim_KeepsTwentyFinishedFiles()
         {
+            // The agent started for the test would load descriptions half written.
+            Dispose();
             Directory.CreateDirectory(TestEnvironment.WorkingFolder);
             for (int n = 0; n < 21; n++)
             {
