@@ -8,7 +8,7 @@ namespace FTSUploadAgent
     static class Program
     {
         static string mutexSingleInstanceName = "FTSUploadAgent_Single_Instance_Mutex";
-        static Mutex m = null;
+        static Mutex mutex = null;
 
         /// <summary>
         /// 应用程序的主入口点。
@@ -62,12 +62,12 @@ namespace FTSUploadAgent
         public static bool InitThisInstance()
         {
             bool createdNew;
-            m = new Mutex(false, mutexSingleInstanceName, out createdNew);
+            mutex = new Mutex(false, mutexSingleInstanceName, out createdNew);
             // Another copy that passed IsFirstInstance at the same moment created it first.
             if (!createdNew) return false;
             // Blocks until this process owns the named mutex, so ReleaseThisInstance can release
             // it; later OpenExisting calls from other copies then succeed.
-            m.WaitOne();
+            mutex.WaitOne();
             return true;
         }
 
@@ -77,8 +77,8 @@ namespace FTSUploadAgent
             {
                 // ReleaseMutex must be called from the thread that called WaitOne, here the Main
                 // thread.
-                m.ReleaseMutex();
-                m = null;
+                mutex.ReleaseMutex();
+                mutex = null;
             }
             catch (System.Exception ex)
             {
