@@ -597,25 +597,35 @@ namespace FTSUploadAgent
             Log.Info(MethodInfo.GetCurrentMethod(), "unlock (s3Clients)");
         }
 
-        void RemoveFile(string xmlSettings)
+        /// <summary>
+        /// The text of each named element under Settings, or null, logged, when the XML cannot be
+        /// read or an element is missing.
+        /// </summary>
+        string[] ReadSettings(string xmlSettings, params string[] names)
         {
-            Log.Info(MethodInfo.GetCurrentMethod(), "Enter");
-
-            string file;
             try
             {
                 var doc = new XmlDocument();
                 doc.XmlResolver = null;
                 doc.LoadXml(xmlSettings);
                 var settings = doc.SelectSingleNode("Settings");
-                file = settings.SelectSingleNode("File").InnerText;
+                return names.Select(name => settings.SelectSingleNode(name).InnerText).ToArray();
             }
             catch (Exception ex)
             {
                 Log.Error(MethodInfo.GetCurrentMethod(), "Exception at XML reading");
                 Log.Exception(MethodInfo.GetCurrentMethod(), ex);
-                return;
+                return null;
             }
+        }
+
+        void RemoveFile(string xmlSettings)
+        {
+            Log.Info(MethodInfo.GetCurrentMethod(), "Enter");
+
+            string[] values = ReadSettings(xmlSettings, "File");
+            if (values == null) return;
+            string file = values[0];
 
             RemoveFileBySource(file);
 
@@ -641,21 +651,9 @@ namespace FTSUploadAgent
         {
             Log.Info(MethodInfo.GetCurrentMethod(), "Enter");
 
-            string file;
-            try
-            {
-                var doc = new XmlDocument();
-                doc.XmlResolver = null;
-                doc.LoadXml(xmlSettings);
-                var settings = doc.SelectSingleNode("Settings");
-                file = settings.SelectSingleNode("File").InnerText;
-            }
-            catch (Exception ex)
-            {
-                Log.Error(MethodInfo.GetCurrentMethod(), "Exception at XML reading");
-                Log.Exception(MethodInfo.GetCurrentMethod(), ex);
-                return;
-            }
+            string[] values = ReadSettings(xmlSettings, "File");
+            if (values == null) return;
+            string file = values[0];
 
             transferEngine.PauseFile(file);
             Log.Info(MethodInfo.GetCurrentMethod(), "Exit");
@@ -665,21 +663,9 @@ namespace FTSUploadAgent
         {
             Log.Info(MethodInfo.GetCurrentMethod(), "Enter");
 
-            string file;
-            try
-            {
-                var doc = new XmlDocument();
-                doc.XmlResolver = null;
-                doc.LoadXml(xmlSettings);
-                var settings = doc.SelectSingleNode("Settings");
-                file = settings.SelectSingleNode("File").InnerText;
-            }
-            catch (Exception ex)
-            {
-                Log.Error(MethodInfo.GetCurrentMethod(), "Exception at XML reading");
-                Log.Exception(MethodInfo.GetCurrentMethod(), ex);
-                return;
-            }
+            string[] values = ReadSettings(xmlSettings, "File");
+            if (values == null) return;
+            string file = values[0];
 
             transferEngine.ResumeFile(file);
 
@@ -690,23 +676,10 @@ namespace FTSUploadAgent
         {
             Log.Info(MethodInfo.GetCurrentMethod(), "Enter");
 
-            string file;
-            string title;
-            try
-            {
-                var doc = new XmlDocument();
-                doc.XmlResolver = null;
-                doc.LoadXml(xmlSettings);
-                var settings = doc.SelectSingleNode("Settings");
-                file = settings.SelectSingleNode("File").InnerText;
-                title = settings.SelectSingleNode("FileTitle").InnerText;
-            }
-            catch (Exception ex)
-            {
-                Log.Error(MethodInfo.GetCurrentMethod(), "Exception at XML reading");
-                Log.Exception(MethodInfo.GetCurrentMethod(), ex);
-                return;
-            }
+            string[] values = ReadSettings(xmlSettings, "File", "FileTitle");
+            if (values == null) return;
+            string file = values[0];
+            string title = values[1];
 
             var td = transferEngine.SetFileTitle(file, title);
             if (td != null) StateChangeEvent(td);
